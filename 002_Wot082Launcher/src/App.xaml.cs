@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace Wot082.Launcher;
+
+public partial class App : Application
+{
+}
