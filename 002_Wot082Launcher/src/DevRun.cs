@@ -61,7 +61,7 @@ internal static class DevRun
                 if (controller.State.Action is MainAction.Install or MainAction.Update)
                     await controller.InstallOrUpdateAsync();
                 if (controller.State.Action == MainAction.Play)
-                    await controller.PlayAsync(silent: false);
+                    await controller.PlayAsync(allowOutdated: false);
             };
     }
 

@@ -75,7 +75,7 @@ internal static class HeadlessRun
                 case "refresh": await controller.RefreshAsync(); break;
                 case "install": await controller.InstallOrUpdateAsync(); break;
                 case "verify": await controller.VerifyAsync(); break;
-                case "play": await controller.PlayAsync(silent: false);
+                case "play": await controller.PlayAsync(allowOutdated: false);
                     say($"[{step}] игра: " + (controller.Game is { } g ? "pid " + g.Id : "не запущена")); break;
                 case "close-game":
                     if (controller.Game is { HasExited: false } g2)

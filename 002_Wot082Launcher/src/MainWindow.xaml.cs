@@ -27,13 +27,13 @@ public partial class MainWindow : Window
         ShowDir();
 
         MainButton.Click += OnMain;
-        OutdatedButton.Click += async (_, _) => await controller.PlayAsync(silent: true);
+        OutdatedButton.Click += async (_, _) => await controller.PlayAsync(allowOutdated: true);
         VerifyButton.Click += async (_, _) => await controller.VerifyAsync();
         FolderButton.Click += async (_, _) => await ChooseClientAsync();
         SettingsButton.Click += (_, _) => OpenSettings();
         ExitButton.Click += (_, _) => Close();
         SettingsCancel.Click += (_, _) => SettingsOverlay.Visibility = Visibility.Collapsed;
-        SettingsDefaults.Click += (_, _) => SiteBox.Text = "https://site.example/";
+        SettingsDefaults.Click += (_, _) => SiteBox.Text = PlatformInfo.DefaultSite;
         SettingsSave.Click += OnSaveSettings;
 
         // Starts only after the window is shown, so the first states reach live controls; dev
@@ -106,7 +106,7 @@ public partial class MainWindow : Window
             case MainAction.ChooseClient: await ChooseClientAsync(); break;
             case MainAction.Install:
             case MainAction.Update: await _controller.InstallOrUpdateAsync(); break;
-            case MainAction.Play: await _controller.PlayAsync(silent: false); break;
+            case MainAction.Play: await _controller.PlayAsync(allowOutdated: false); break;
             case MainAction.Cancel: _controller.Cancel(); break;
         }
     }
@@ -149,6 +149,6 @@ public partial class MainWindow : Window
         try { if (site.Length > 0) PlatformInfo.ToHttp(site); }
         catch (UriFormatException) { VersionText.Text = "Адрес не похож на адрес сайта."; return; }
         SettingsOverlay.Visibility = Visibility.Collapsed;
-        await _controller.ChangeSiteAsync(site.Length > 0 ? site : "https://site.example/");
+        await _controller.ChangeSiteAsync(site.Length > 0 ? site : PlatformInfo.DefaultSite);
     }
 }
