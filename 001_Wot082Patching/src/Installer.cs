@@ -150,6 +150,8 @@ public sealed class Installer
     /// <summary>Writes each changed file into staging from its chunks, then checks its hash.</summary>
     private void Rebuild(List<ManifestFile> files, IProgress<InstallProgress>? progress, CancellationToken ct)
     {
+        // A file left in staging by an earlier run that failed would otherwise be committed too.
+        if (Directory.Exists(StagingDir)) Directory.Delete(StagingDir, true);
         long total = files.Sum(f => f.Size), done = 0;
         foreach (var f in files)
         {

@@ -23,8 +23,8 @@ public static class WotClient
     /// <summary>The launcher's folder or its parent, whichever is a client folder first.</summary>
     public static string? FindNear(string baseDir)
     {
-        var dir = Path.GetFullPath(baseDir);
-        return new[] { dir, Path.GetDirectoryName(dir.TrimEnd(Path.DirectorySeparatorChar)) }
+        var dir = Path.TrimEndingDirectorySeparator(Path.GetFullPath(baseDir));
+        return new[] { dir, Path.GetDirectoryName(dir) }
             .FirstOrDefault(d => d is not null && Check(d) is null);
     }
 
