@@ -93,7 +93,6 @@ public sealed class Installer
         await DownloadAsync(needed.Values.ToList(), progress, ct).ConfigureAwait(false);
         await Task.Run(() => Rebuild(plan.Changed, progress, ct), ct).ConfigureAwait(false);
         progress?.Report(new(InstallPhase.Commit, 0, 1));
-        Directory.CreateDirectory(StateDir);
         plan.Remote.Save(PendingPath);
         Commit(plan.Remote);
         progress?.Report(new(InstallPhase.Done, 1, 1));
