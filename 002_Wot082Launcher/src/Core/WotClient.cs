@@ -60,7 +60,7 @@ public static class WotClient
             config["servers"] = list = [];
         }
         foreach (var s in servers)
-            if (!list.Any(n => n?["address"]?.GetValueKind() == JsonValueKind.String && (string?)n["address"] == s.Address))
+            if (!list.Any(n => n is JsonObject o && o["address"] is JsonValue v && v.TryGetValue(out string? a) && a == s.Address))
             {
                 list.Add(new JsonObject { ["name"] = s.Name, ["address"] = s.Address });
                 if (change == ConfigChange.None) change = ConfigChange.Added;
