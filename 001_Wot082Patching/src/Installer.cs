@@ -92,7 +92,7 @@ public sealed class Installer
             await Task.Run(() => TakeLocalChunks(plan, needed, ct), ct).ConfigureAwait(false);
         await DownloadAsync(needed.Values.ToList(), progress, ct).ConfigureAwait(false);
         await Task.Run(() => Rebuild(plan.Changed, progress, ct), ct).ConfigureAwait(false);
-        progress?.Report(new(InstallPhase.Commit, 0, 1));
+        progress?.Report(new(InstallPhase.Commit, 0, plan.Changed.Sum(f => f.Size)));
         plan.Remote.Save(PendingPath);
         Commit(plan.Remote);
         progress?.Report(new(InstallPhase.Done, 1, 1));

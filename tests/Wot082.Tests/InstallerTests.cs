@@ -45,7 +45,9 @@ public class InstallerTests
 
         var plan = await installer.PlanAsync(remote, deep: false, null, default);
         Assert.Equal(["res/big.bin"], plan.Changed.Select(f => f.Path));
-        await installer.UpdateAsync(plan, null, default);
+        var commit = new List<InstallProgress>();
+        await installer.UpdateAsync(plan, new Callback<InstallProgress>(p => { if (p.Phase == InstallPhase.Commit) commit.Add(p); }), default);
+        Assert.Equal(Big.Length, Assert.Single(commit).Total);
         Assert.Equal(Build2()[0].Item2, File.ReadAllBytes(Path.Combine(dir, "res", "big.bin")));
         Assert.False(File.Exists(Path.Combine(dir, "old.txt")));
         Assert.Equal(2, installer.Installed?.Build);
