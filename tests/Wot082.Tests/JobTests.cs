@@ -10,7 +10,6 @@ public class JobTests
 
     private static GameController Controller(TestSite site, string? client, params string[] args)
     {
-        LauncherSettings.FileOverride = site.SettingsFile;
         var settings = LauncherSettings.Load();
         settings.ApplyArgs([.. args, "--site", site.Url, .. client is null ? Array.Empty<string>() : ["--client-dir", client]]);
         return new GameController(settings, null);
@@ -137,7 +136,6 @@ public class JobTests
     {
         using var site = new TestSite();
         site.Publish(1, 1, Mod);
-        LauncherSettings.FileOverride = site.SettingsFile;
         var log = Path.Combine(site.Root, "run.log");
         string[] args = ["--site", site.Url, "--client-dir", site.Client(), "--log", log, "--headless"];
         Assert.Equal(0, HeadlessRun.Run([.. args, "start;install;damage:res_mods/0.8.2/big.bin;verify;play;close-game"]));
