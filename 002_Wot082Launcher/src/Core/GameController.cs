@@ -133,7 +133,9 @@ public sealed class GameController : IDisposable
         try
         {
             var self = new SelfUpdater(_http, Settings.StoreUri);
-            var remote = await self.CheckAsync(CancellationToken.None);
+            // The check is bounded like the manifest fetch; the download after it runs unbounded.
+            using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(15));
+            var remote = await self.CheckAsync(cts.Token);
             // Null means no newer launcher build; startup then goes on as usual.
             if (remote is null) return false;
 
@@ -516,6 +518,7 @@ public sealed class GameController : IDisposable
     {
         await p.WaitForExitAsync();
         _game = null;
+        p.Dispose();
         Set(Compose() with { Status = "Игра закрыта." });
     }
 
