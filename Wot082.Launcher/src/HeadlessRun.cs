@@ -78,11 +78,11 @@ internal static class HeadlessRun
                 case "play": await controller.PlayAsync(allowOutdated: false);
                     say($"[{step}] игра: " + (controller.Game is { } g ? "pid " + g.Id : "не запущена")); break;
                 case "close-game":
-                    if (controller.Game is { HasExited: false } g2)
+                    if (controller.Game is { HasExited: false } game)
                     {
-                        g2.CloseMainWindow();
+                        game.CloseMainWindow();
                         // The game gets 10 seconds to close on its own before it is killed.
-                        if (!g2.WaitForExit(10000)) g2.Kill();
+                        if (!game.WaitForExit(10000)) game.Kill();
                         say($"[{step}] игра закрыта");
                     }
                     break;

@@ -46,13 +46,13 @@ public static class FastCdc
         if (n <= MinSize)
             return n;
         int limit = Math.Min(n, MaxSize);
-        int min2 = Math.Min(AvgSize, limit);
+        int strictLimit = Math.Min(AvgSize, limit);
         ulong h = 0;
         int i = MinSize;
         var gear = Gear;
         // MaskS has more bits set than MaskL, so cuts before AvgSize are rarer. The shift drops
         // each byte's effect after 64 steps, so a cut depends only on nearby bytes.
-        for (; i < min2; i++) // stricter mask
+        for (; i < strictLimit; i++) // stricter mask
         {
             h = (h << 1) + gear[data[i]];
             if ((h & MaskS) == 0)
