@@ -59,9 +59,9 @@ public sealed class Manifest
             long sum = 0;
             foreach (var c in f.Chunks)
             {
-                // Each chunk must be non-empty and at most 4 MiB (4 * 1024 * 1024 = 4194304 bytes)
+                // Each chunk must be non-empty and at most FastCdc.MaxSize (4 MiB = 4194304 bytes)
                 // before packing; Packed is only required to be positive.
-                if (!Hashing.IsSha(c.Sha) || c.Size <= 0 || c.Size > 4 * 1024 * 1024 || c.Packed <= 0)
+                if (!Hashing.IsSha(c.Sha) || c.Size <= 0 || c.Size > FastCdc.MaxSize || c.Packed <= 0)
                     throw new InvalidDataException("плохой кусок у " + f.Path);
                 sum += c.Size;
             }

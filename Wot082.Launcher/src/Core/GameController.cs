@@ -231,9 +231,9 @@ public sealed class GameController : IDisposable
     private ViewState Compose()
     {
         var local = Installer?.Installed;
-        var v = new ViewState { HasClient = Installer is not null };
-        v = v with
+        var v = new ViewState
         {
+            HasClient = Installer is not null,
             Client = Installer is null ? ClientError ?? "не выбран"
                 : WotClient.ReadVersion(Settings.ClientDir!) ?? "0.8.2",
             Installed = local is null ? "не установлен" : $"{Label(local)} · для сервера v{local.Protocol}",

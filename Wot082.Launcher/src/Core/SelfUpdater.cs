@@ -18,7 +18,7 @@ public sealed class SelfUpdater
 
     /// <summary>
     /// Аргументы, с которыми перезапускать себя после обновления.
-    /// WPF-лаунчер перезапускается бескомандным GUI (пусто), Headless — тем же `-Headless`.
+    /// WPF-лаунчер перезапускается бескомандным GUI (пусто), Headless — тем же `--headless`.
     /// </summary>
     public static string[]? HeadlessRelaunchArgs { get; set; }
 
@@ -30,7 +30,7 @@ public sealed class SelfUpdater
     {
         if (Target is null) return null;
         var inst = new Installer(_http, _store, Path.GetTempPath());
-        var manifest = await inst.FetchManifestAsync("launcher-win", ct).ConfigureAwait(false);
+        var manifest = await inst.FetchManifestAsync(PlatformInfo.LauncherChannel, ct).ConfigureAwait(false);
         // Only a strictly higher build counts as an update; an equal or older one returns null.
         return manifest.Build > PlatformInfo.LauncherBuild ? manifest : null;
     }
